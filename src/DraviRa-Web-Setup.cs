@@ -24,6 +24,20 @@ namespace DraviRa.Bootstrapper
         internal bool PublisherRequired;
     }
 
+    internal static class ReleaseSignature
+    {
+        internal static bool Verify(byte[] payload, byte[] signature, string key)
+        {
+            // RSA with PKCS#1 v1.5 padding over the SHA-256 of the payload; the key is the public
+            // half in .NET's RSA XML form.
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(key);
+                return rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
+        }
+    }
+
     internal static class Package
     {
         internal const long MaximumBytes = 512L * 1024L * 1024L;
