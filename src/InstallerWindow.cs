@@ -45,8 +45,9 @@ internal sealed class InstallerWindow:Form{
     release=await Package.Latest(client,origin,Package.Resource("DraviRa.ReleaseKey"),token);
     var target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","PrintShop","DraviRa.exe");
     // Build metadata after '+' is dropped ("2.4.1+abc" becomes 2.4.1) and a missing version counts
-    // as 0.0.0; only a strictly newer install blocks, so the same version reinstalls.
-    if(File.Exists(target)){Version installed;if(Version.TryParse((FileVersionInfo.GetVersionInfo(target).ProductVersion??"0.0.0").Split('+')[0],out installed)&&installed>new Version(release.Version))throw new InvalidOperationException("A newer DraviRa version is already installed. Open the installed app instead.");}
+    // as 0.0.0; the release counts as four parts (4.12.305 as 4.12.305.0), as Windows files report,
+    // and only a strictly newer install blocks, so the same version reinstalls.
+    if(File.Exists(target)){Version installed;if(Version.TryParse((FileVersionInfo.GetVersionInfo(target).ProductVersion??"0.0.0").Split('+')[0],out installed)&&installed>new Version(release.Version+".0"))throw new InvalidOperationException("A newer DraviRa version is already installed. Open the installed app instead.");}
     // Needs the larger of 2 GiB or four times the download: a 600 MB release needs 2.4 GB, a 300
     // MB one needs 2 GiB.
     scratch=Package.Scratch(Path.GetTempPath());var drive=new DriveInfo(Path.GetPathRoot(scratch));if(drive.AvailableFreeSpace<Math.Max(2147483648L,release.Bytes*4L))throw new IOException("Free at least 2 GB of disk space, then retry.");

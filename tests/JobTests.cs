@@ -46,6 +46,8 @@ public class JobTests{
   var data=Support.Temp();
   Assert.Equal(Tuple.Create("DraviRa is installed","Open it from your desktop or Start menu.",false),Window(data));
   Assert.Equal(File.ReadAllBytes(Path.Combine(Support.Downloads,"DraviRa-Setup.exe")),File.ReadAllBytes(Path.Combine(data,"Programs","PrintShop","DraviRa.exe")));
+  // The installed copy reports the four-part product version 4.12.305.0, and the same release reinstalls.
+  Assert.Equal(Tuple.Create("DraviRa is installed","Open it from your desktop or Start menu.",false),Window(data));
  }
  [Fact]public void WindowBlocksWhenANewerVersionIsInstalled(){
   var data=Support.Temp();Directory.CreateDirectory(Path.Combine(data,"Programs","PrintShop"));
