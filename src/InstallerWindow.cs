@@ -63,7 +63,7 @@ internal sealed class InstallerWindow:Form{
    status.Text="Verifying your download";detail.Text="Checking the complete application before installation.";progress.Style=ProgressBarStyle.Marquee;
    // The token only stops Task.Run from starting, so cancellation is checked again after
    // verification. The setup name exists only for a verified file.
-   var partial=Path.Combine(scratch,"DraviRa-Setup.exe.part");var release2=release;await Task.Run(()=>Package.VerifyFile(partial,release2),token);token.ThrowIfCancellationRequested();
+   var partial=Path.Combine(scratch,"DraviRa-Setup.exe.part");await Task.Run(()=>Package.VerifyFile(partial,release),token);token.ThrowIfCancellationRequested();
    var setup=Path.Combine(scratch,"DraviRa-Setup.exe");File.Move(partial,setup);
    // From here the run cannot be cancelled; the installer process is never stopped.
    installing=true;cancel.Enabled=false;status.Text="Installing DraviRa";detail.Text="Confirm installation in the DraviRa setup window.";
