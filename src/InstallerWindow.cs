@@ -73,9 +73,9 @@ internal sealed class InstallerWindow:Form{
     await Task.Run(()=>process.WaitForExit());
     if(process.ExitCode!=0)throw new IOException("Setup did not finish. Close DraviRa and retry.");
    }
-   var target2=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","PrintShop","DraviRa.exe");
+   var installedApp=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","PrintShop","DraviRa.exe");
    // Checks the installed file against the same release data; this step takes no token.
-   await Task.Run(()=>Package.VerifyFile(target2,release));
+   await Task.Run(()=>Package.VerifyFile(installedApp,release));
    status.Text="DraviRa is installed";detail.Text="Open it from your desktop or Start menu.";progress.Style=ProgressBarStyle.Continuous;progress.Value=100;cancel.Text="Close";
   }catch(OperationCanceledException){
    status.Text="Download stopped";detail.Text="Nothing has been installed. Retry when you are ready.";progress.Style=ProgressBarStyle.Continuous;progress.Value=0;retry.Visible=true;
