@@ -18,7 +18,7 @@ namespace DraviRa.Bootstrapper
     {
         internal string Version;
         internal string Sha256;
-        internal string Certificate;
+        internal string CertificateSha256;
         internal Uri Url;
         internal long Bytes;
         internal bool PublisherRequired;
@@ -99,7 +99,7 @@ namespace DraviRa.Bootstrapper
             bool required = false;
             string certificate = null;
             // The authenticode object must always be present. A certificate hash is read only when
-            // required is true; otherwise Certificate stays null.
+            // required is true; otherwise CertificateSha256 stays null.
             if (release.TryGetValue("authenticode", out publisher))
             {
                 Dictionary<string, object> policy = publisher as Dictionary<string, object>;
@@ -113,7 +113,7 @@ namespace DraviRa.Bootstrapper
                 }
             }
             else throw new InvalidDataException("The publisher policy is missing.");
-            return new Release { Version = version, Url = url, Bytes = bytes, Sha256 = sha256, PublisherRequired = required, Certificate = certificate };
+            return new Release { Version = version, Url = url, Bytes = bytes, Sha256 = sha256, PublisherRequired = required, CertificateSha256 = certificate };
         }
 
         internal static HttpClient Client()
@@ -183,7 +183,7 @@ namespace DraviRa.Bootstrapper
                 stream.Position = 0; string actual = BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", String.Empty).ToLowerInvariant();
                 if (actual != release.Sha256) throw new InvalidDataException("The download checksum failed. Nothing was installed.");
             }
-            if (release.PublisherRequired) PublisherTrust.Verify(file, release.Certificate);
+            if (release.PublisherRequired) PublisherTrust.Verify(file, release.CertificateSha256);
         }
 
         internal static void NoLinks(string file)

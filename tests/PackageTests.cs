@@ -16,7 +16,7 @@ public class PackageTests{
 
  [Fact]public void VerifyAcceptsASignedReleaseAndRefusesAChangedPayload(){
   var release=Verify(Support.Envelope(Support.Payload()));
-  Assert.Equal("4.12.305",release.Version);Assert.Equal(1000,release.Bytes);Assert.False(release.PublisherRequired);Assert.Null(release.Certificate);
+  Assert.Equal("4.12.305",release.Version);Assert.Equal(1000,release.Bytes);Assert.False(release.PublisherRequired);Assert.Null(release.CertificateSha256);
   Assert.Equal("The release signature could not be verified.",Assert.Throws<InvalidDataException>(()=>Verify(Support.Envelope(Support.Payload(),true))).Message);
  }
  [Theory]
@@ -59,7 +59,7 @@ public class PackageTests{
  [Fact]public void VerifyFileRefusesAnyOtherFileOrPublisher(){
   var served=Path.Combine(Support.Downloads,"DraviRa-Setup.exe");
   var release=Verify(File.ReadAllBytes(Path.Combine(Support.Downloads,"dravira-release.json")));
-  Func<string,Release> about=file=>{using(var hash=SHA256.Create())return new Release{Bytes=new FileInfo(file).Length,Sha256=BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(file))).Replace("-","").ToLowerInvariant(),PublisherRequired=true,Certificate=release.Certificate};};
+  Func<string,Release> about=file=>{using(var hash=SHA256.Create())return new Release{Bytes=new FileInfo(file).Length,Sha256=BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(file))).Replace("-","").ToLowerInvariant(),PublisherRequired=true,CertificateSha256=release.CertificateSha256};};
   var copy=Path.Combine(Support.Temp(),"DraviRa-Setup.exe");var bytes=File.ReadAllBytes(served);
   Action<int> change=index=>{var changed=(byte[])bytes.Clone();changed[index]^=1;File.WriteAllBytes(copy,changed);};
   File.WriteAllBytes(copy,new byte[bytes.Length+1]);
@@ -68,7 +68,7 @@ public class PackageTests{
   Assert.Equal("The download is not a Windows application.",Assert.Throws<InvalidDataException>(()=>Package.VerifyFile(copy,about(copy))).Message);
   change(bytes.Length/2);
   Assert.Equal("The download checksum failed. Nothing was installed.",Assert.Throws<InvalidDataException>(()=>Package.VerifyFile(copy,release)).Message);
-  release.Certificate=new string('0',64);
+  release.CertificateSha256=new string('0',64);
   Assert.Equal("The Windows publisher does not match this release.",Assert.Throws<InvalidDataException>(()=>Package.VerifyFile(served,release)).Message);
   var unsigned=Path.Combine(Support.Root,"stubs","out","setup","DraviRa-Setup.exe");
   Assert.Equal("The Windows publisher signature is invalid or untrusted.",Assert.Throws<InvalidDataException>(()=>Package.VerifyFile(unsigned,about(unsigned))).Message);
